@@ -499,7 +499,7 @@ namespace WelreLix
                 var temp_bin_name = _FileName_Flash.Split('_');
 
                 Binfile_PID_Flash = temp_bin_name[1];
-                device_tag = Binfile_PID_4490 == "F53A" ? "X" : Binfile_PID_Flash == "84DF" ? "A" : "I";
+                device_tag = Binfile_PID_Flash == "F53A" ? "X" : Binfile_PID_Flash == "84DF" ? "A" : "I";
 
                 Binfile_Version_Flash = temp_bin_name[2];
                 Binfile_Version_Flash = Binfile_Version_Flash.Replace(".bin", "");

@@ -1,0 +1,6 @@
+namespace WelreLix
+{
+    public partial class App
+    {
+    }
+}
