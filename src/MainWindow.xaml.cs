@@ -562,7 +562,7 @@ namespace WelreLix
             // becomes "00000012", and model 0x84DF20 becomes "84DF20".
             Current_Version_4490 = readFwVersion.ToString("X");
             Current_Version_Flash = readFlashVersion.ToString("D8");
-            Current_LCID = readModelVersion.ToString("X6");
+            Current_LCID = readModelVersion.ToString("X");
 
             // A zero reading leaves the previous text in place.
             if (readFwVersion != 0)
@@ -649,14 +649,15 @@ namespace WelreLix
             var t_command = Array.IndexOf(args, "-t");
             // Check FW 
 
-            int binFileFWVersion = Convert.ToInt32(Binfile_Version_4490);
-            // Convert.ToInt32 needs plain decimal digits. Anything else throws FormatException,
+            int binFileFWVersion = Convert.ToInt32(Binfile_Version_4490, 16);
+            // The data versions need plain decimal digits. Anything else throws FormatException,
             // which nothing here catches.
             int binFileFlashVersion = Convert.ToInt32(Binfile_Version_Flash);
 
-            // For example, device string "105" against file "106" compares 105 < 106 and sets bit
-            // 0x01. Leading zeros in the data strings do not matter here.
-            int devFWVersion = Convert.ToInt32(Current_Version_4490);
+            // FW versions are hex, as CheckVersion writes them. For example, device string "105"
+            // against file "106" compares 0x105 < 0x106 and sets bit 0x01. Leading zeros in the
+            // data strings do not matter here.
+            int devFWVersion = Convert.ToInt32(Current_Version_4490, 16);
             int devFlashVersion = Convert.ToInt32(Current_Version_Flash);
 
             // Check FW version
@@ -685,7 +686,7 @@ namespace WelreLix
                     }
                     else
                     {
-                        Updatable |= 0x00;
+                        Updatable = 0x00;
                         log.Log_Write("// CheckUpdate - ModelVersion not match.");
                     }
                 }
@@ -707,8 +708,8 @@ namespace WelreLix
                 Updatable = 0x00;
             }
 
-            // Bits are OR-ed into the field and cleared only by a PID mismatch, so a bit set on an
-            // earlier connect stays set.
+            // Bits are OR-ed into the field and cleared only by a PID or model mismatch, so a bit
+            // set on an earlier connect stays set.
             log.Log_Write("// CheckUpdate - Updatable: " + Updatable.ToString());
             return Updatable;
         }
@@ -749,7 +750,7 @@ namespace WelreLix
             CRegistry.SetKeyValue("", "LED Version", device_power_ID + Current_Version_4490 + "_" + device_power_ID + Current_Version_Flash, Microsoft.Win32.RegistryValueKind.String);
 
             var APversion = Assembly.GetExecutingAssembly().GetName().Version;
-            var Pversion = APversion.Major.ToString() + "." + APversion.MajorRevision.ToString() + "." + APversion.Minor.ToString() + "." + APversion.MinorRevision.ToString("00");
+            var Pversion = APversion.Major.ToString() + "." + APversion.Minor.ToString() + "." + APversion.Build.ToString() + "." + APversion.Revision.ToString("00");
             CRegistry.SetKeyValue("", "Tool Version", Pversion, Microsoft.Win32.RegistryValueKind.String);
         }
 
