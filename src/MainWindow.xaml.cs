@@ -85,15 +85,15 @@ namespace WelreLix
 
             // Handlers are attached before Init so that a connect event raised during or right
             // after Init reaches them.
-            device_4490.Event_UpdateFile += FWUpdateEventHanlder;
+            device_4490.Event_UpdateFile += FWUpdateEventHandler;
 
             FWUpdateWorker_FW.DoWork += UpdateTask_FW;
-            FWUpdateWorker_FW.RunWorkerCompleted += FWUpdateCompletedEventHanlder_FW;
+            FWUpdateWorker_FW.RunWorkerCompleted += FWUpdateCompletedEventHandler_FW;
 
             FWUpdateWorker_Flash.DoWork += UpdateTask_Flash;
-            FWUpdateWorker_Flash.RunWorkerCompleted += FWUpdateCompletedEventHanlder_Flash;
+            FWUpdateWorker_Flash.RunWorkerCompleted += FWUpdateCompletedEventHandler_Flash;
 
-            device_4490.Event_On4490ConnectChanged += Hanlder_On4490ConnectChanged;
+            device_4490.Event_On4490ConnectChanged += Handler_On4490ConnectChanged;
 
             device_4490.Init();
 
@@ -416,7 +416,7 @@ namespace WelreLix
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void Hanlder_On4490ConnectChanged(object sender, EventArgs e)
+        private void Handler_On4490ConnectChanged(object sender, EventArgs e)
         {
             // Control access has to happen on the UI thread. In the -v/-f path the constructor
             // holds that thread and then exits, so callbacks queued here do not run there.
@@ -759,7 +759,7 @@ namespace WelreLix
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void FWUpdateEventHanlder(object sender, EventArgs e)
+        private void FWUpdateEventHandler(object sender, EventArgs e)
         {
             // The progress value arrives as the sender. Anything other than a boxed int throws
             // InvalidCastException.
@@ -854,7 +854,7 @@ namespace WelreLix
         /// BackgroundWorker raises this on the UI thread that started it, so controls are set
         /// directly.
         /// </summary>
-        private void FWUpdateCompletedEventHanlder_FW(object sender, EventArgs e)
+        private void FWUpdateCompletedEventHandler_FW(object sender, EventArgs e)
         {
             ProgressBar_FWUpdate.Value = 100;
 
@@ -876,7 +876,7 @@ namespace WelreLix
             }
         }
 
-        private void FWUpdateCompletedEventHanlder_Flash(object sender, EventArgs e)
+        private void FWUpdateCompletedEventHandler_Flash(object sender, EventArgs e)
         {
             ProgressBar_FWUpdate.Value = 100;
 
