@@ -456,17 +456,17 @@ namespace WelreLix
             // Get bin from current path and check size
             try
             {
-                var filesize_4490 = Binfile_info.GetFiles("conprog*.bin");
+                var binfiles_4490 = Binfile_info.GetFiles("conprog*.bin");
 
                 // If several images match, the last entry GetFiles returns is used. If none match,
                 // the array is empty, index -1 throws, and the catch reports failure.
-                Binfile_Path_4490 = filesize_4490[filesize_4490.GetUpperBound(0)].FullName;
+                Binfile_Path_4490 = binfiles_4490[binfiles_4490.GetUpperBound(0)].FullName;
 
-                var _FileName_4490 = filesize_4490[filesize_4490.GetUpperBound(0)].Name;
+                var _FileName_4490 = binfiles_4490[binfiles_4490.GetUpperBound(0)].Name;
 
                 // Images over 0x200000 bytes (2 MiB) fail the check, but parsing continues so the
                 // UI still shows the version.
-                if (filesize_4490[filesize_4490.GetUpperBound(0)].Length > 0x200000)
+                if (binfiles_4490[binfiles_4490.GetUpperBound(0)].Length > 0x200000)
                 {
                     result = false;
                 }
@@ -484,34 +484,32 @@ namespace WelreLix
                 log.Log_Write("// CheckBinfile - FW:\t " + device_tag + Binfile_Version_4490);
 
                 // Get bin from current path and check format
-                var filesize_flash = Binfile_info.GetFiles("NANDFAT_*.bin");
+                var binfiles_flash = Binfile_info.GetFiles("NANDFAT_*.bin");
 
-                Binfile_Path_Flash = filesize_flash[filesize_flash.GetUpperBound(0)].FullName;
+                Binfile_Path_Flash = binfiles_flash[binfiles_flash.GetUpperBound(0)].FullName;
 
-                var _FileName_Flash = filesize_flash[filesize_flash.GetUpperBound(0)].Name;
+                var _FileName_Flash = binfiles_flash[binfiles_flash.GetUpperBound(0)].Name;
 
                 // The data image limit is 0x2800000 bytes (40 MiB).
-                if (filesize_flash[filesize_flash.GetUpperBound(0)].Length > 0x2800000)
+                if (binfiles_flash[binfiles_flash.GetUpperBound(0)].Length > 0x2800000)
                 {
                     result = false;
                 }
 
-                var temp_bin_name = _FileName_Flash.Split('_');
+                var name_parts_flash = _FileName_Flash.Split('_');
 
-                Binfile_PID_Flash = temp_bin_name[1];
+                Binfile_PID_Flash = name_parts_flash[1];
                 device_tag = Binfile_PID_Flash == "F53A" ? "X" : Binfile_PID_Flash == "84DF" ? "A" : "I";
 
-                Binfile_Version_Flash = temp_bin_name[2];
+                Binfile_Version_Flash = name_parts_flash[2];
                 Binfile_Version_Flash = Binfile_Version_Flash.Replace(".bin", "");
-
-                var temp_format_amount = temp_bin_name.Length;
 
                 // A fourth name part forms the LCID. For example, "NANDFAT_84DF_00012_20.bin"
                 // gives "84DF20" and the "M" tag, and the version part "00012" carries no ".bin"
                 // to strip.
-                if (temp_format_amount >= 4)
+                if (name_parts_flash.Length >= 4)
                 {
-                    Binfile_LCID = temp_bin_name[1] + temp_bin_name[3];
+                    Binfile_LCID = name_parts_flash[1] + name_parts_flash[3];
                     Binfile_LCID = Binfile_LCID.Replace(".bin", "");
                     if (Binfile_LCID == "84DF20")
                     {
