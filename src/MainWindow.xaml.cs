@@ -727,7 +727,7 @@ namespace WelreLix
                 CRegistry.DeleteAllKey("");
             }
 
-            var device_power_ID = (device_4490.ConnectedPid_Panel == 0xf53a) ? "X" : (device_4490.ConnectedPid_Panel == 0x84DF) ? "A" : "I";
+            var device_tag = (device_4490.ConnectedPid_Panel == 0xf53a) ? "X" : (device_4490.ConnectedPid_Panel == 0x84DF) ? "A" : "I";
 
             string binfile_fw_ID = (Binfile_PID_4490 == "F53A") ? "X" : (Binfile_PID_4490 == "84DF") ? "A" : "I";
             string binfile_flash_ID = (Binfile_PID_Flash == "F53A") ? "X" : (Binfile_PID_Flash == "84DF") ? "A" : "I";
@@ -736,20 +736,20 @@ namespace WelreLix
             // FW Version is update >> no select if excute tool
             CRegistry.SetKeyValue("", "Updatable", Updatable.ToString(), Microsoft.Win32.RegistryValueKind.String);
             // CURRENT FW VERSION
-            CRegistry.SetKeyValue("", "Current_Version_4490", device_power_ID + Current_Version_4490, Microsoft.Win32.RegistryValueKind.String);
+            CRegistry.SetKeyValue("", "Current_Version_4490", device_tag + Current_Version_4490, Microsoft.Win32.RegistryValueKind.String);
             // Flash / NAND VERSION
-            CRegistry.SetKeyValue("", "Current_Version_Flash", device_power_ID + Current_Version_Flash, Microsoft.Win32.RegistryValueKind.String);
+            CRegistry.SetKeyValue("", "Current_Version_Flash", device_tag + Current_Version_Flash, Microsoft.Win32.RegistryValueKind.String);
             // BIN FILE FW VERSION
             CRegistry.SetKeyValue("", "Binfile_Version_4490", binfile_fw_ID + Binfile_Version_4490, Microsoft.Win32.RegistryValueKind.String);
             // BIN FILE FLASH VERSION
             CRegistry.SetKeyValue("", "Binfile_Version_Flash", binfile_flash_ID + Binfile_Version_Flash, Microsoft.Win32.RegistryValueKind.String);
 
             // For example, tag "A", FW "105" and data "00000012" give "A105_A00000012".
-            CRegistry.SetKeyValue("", "LED Version", device_power_ID + Current_Version_4490 + "_" + device_power_ID + Current_Version_Flash, Microsoft.Win32.RegistryValueKind.String);
+            CRegistry.SetKeyValue("", "LED Version", device_tag + Current_Version_4490 + "_" + device_tag + Current_Version_Flash, Microsoft.Win32.RegistryValueKind.String);
 
             var APversion = Assembly.GetExecutingAssembly().GetName().Version;
-            var Pversion = APversion.Major.ToString() + "." + APversion.Minor.ToString() + "." + APversion.Build.ToString() + "." + APversion.Revision.ToString("00");
-            CRegistry.SetKeyValue("", "Tool Version", Pversion, Microsoft.Win32.RegistryValueKind.String);
+            var tool_version = APversion.Major.ToString() + "." + APversion.Minor.ToString() + "." + APversion.Build.ToString() + "." + APversion.Revision.ToString("00");
+            CRegistry.SetKeyValue("", "Tool Version", tool_version, Microsoft.Win32.RegistryValueKind.String);
         }
 
         /// <summary>
