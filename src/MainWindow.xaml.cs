@@ -248,9 +248,9 @@ namespace WelreLix
             {
                 if (IsFWUpdateSuccess_FW || IsFWUpdateSuccess_Flash)
                 {
-                    //變數 a 接 Result.  如果  Result.Yes 就是按了Yes , Result.No 就是按了No.
-                    MessageBoxResult a = MessageBox.Show("You must restart your system to take effect.\n Click Yes to restart now or click No to restart later.", "LED Update Tool", MessageBoxButton.YesNo, MessageBoxImage.Warning);
-                    if (a == MessageBoxResult.Yes)
+                    //變數 answer 接 Result.  如果  Result.Yes 就是按了Yes , Result.No 就是按了No.
+                    MessageBoxResult answer = MessageBox.Show("You must restart your system to take effect.\n Click Yes to restart now or click No to restart later.", "LED Update Tool", MessageBoxButton.YesNo, MessageBoxImage.Warning);
+                    if (answer == MessageBoxResult.Yes)
                     {
                         WindowsRestart.DoExitWin(2);
                     }
@@ -400,8 +400,8 @@ namespace WelreLix
 
         private void Button_RescueMode_Click(object sender, RoutedEventArgs e)
         {
-            MessageBoxResult a = MessageBox.Show("The system will enter Recovery Mode. A repair tool will be required to restore normal use.Continue ?", "LED Update Tool", MessageBoxButton.YesNo, MessageBoxImage.Warning);
-            if (a == MessageBoxResult.Yes)
+            MessageBoxResult answer = MessageBox.Show("The system will enter Recovery Mode. A repair tool will be required to restore normal use.Continue ?", "LED Update Tool", MessageBoxButton.YesNo, MessageBoxImage.Warning);
+            if (answer == MessageBoxResult.Yes)
             {
                 this.device_4490.ResetN9H26(true);
             }
