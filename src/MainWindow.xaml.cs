@@ -227,7 +227,6 @@ namespace WelreLix
         {
             var v_command = Array.IndexOf(pargs, "-v");
             var f_command = Array.IndexOf(pargs, "-f");
-            var s_command = Array.IndexOf(pargs, "-t");
             var SelfExec = v_command == -1 && f_command == -1;
 
             // Closing is refused while either worker runs, so the device is never closed during an
